@@ -331,7 +331,7 @@ namespace StlVolumeCalc
             {
                 // FileMode.Open fails if the file does not exist, and that failure is reported as
                 // the binary open error.
-                BR = new BinaryReader(File.Open(Filename, FileMode.Open));
+                BR = new BinaryReader(File.Open(Filename, FileMode.Open, FileAccess.Read, FileShare.Read));
             }
             catch
             {

@@ -125,6 +125,18 @@ namespace StlVolumeCalc.Tests
         }
 
         [Fact]
+        public void ReadStlBinFileReadsFileThatAnotherReaderHolds()
+        {
+            string Filename = WriteBinary(Box(), 12);
+            List<Facet> FacetList = new List<Facet>();
+            using (File.OpenRead(Filename))
+            {
+                Assert.Equal(ErrorCode.ok, new StlVolumeCalc().ReadStlBinFile(Filename, ref FacetList));
+            }
+            Assert.Equal(12, FacetList.Count);
+        }
+
+        [Fact]
         public void CalculateAttributesVolumeFollowsWinding()
         {
             List<Facet> FacetList = Box();
