@@ -1,4 +1,4 @@
-// Measures an STL file, ASCII (CRLF) or binary: prints its X, Y and Z lengths and its volume.
+// Measures an STL file, ASCII or binary: prints its X, Y and Z lengths and its volume.
 using System;
 
 if (args.Length == 0)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace StlVolumeCalc
@@ -193,8 +194,8 @@ namespace StlVolumeCalc
             SR.Dispose();
 
             // Lower-casing lets keyword matching ignore case.
-            File = File.ToLower();
-            File = File.Replace("\n", " ");
+            File = File.ToLowerInvariant();
+            File = File.Replace("\r\n", "\r").Replace("\n", "\r");
             File = File.Replace("\t", " ");
             // Runs of spaces are shrunk longest first, so that splitting on one space yields
             // consecutive fields without empty entries for typical indentation.
@@ -202,8 +203,8 @@ namespace StlVolumeCalc
             File = File.Replace("    ", " ");
             File = File.Replace("   ", " ");
             File = File.Replace("  ", " ");
-            // Lines are split on carriage returns only. The newline half of each CRLF pair has
-            // already become a space, so every line after the first starts with a space.
+            // CRLF and newline-only line ends have both become carriage returns, so lines are
+            // split on carriage returns.
             TokenList = File.Split('\r');
             // Index 0 is the header line and is skipped, so parsing begins at the first facet
             // line.
@@ -223,15 +224,21 @@ namespace StlVolumeCalc
                 {
                     return ErrorCode.errorUnableParseAsciiFile;
                 }
+                // The rest of the block and the line after it must be in the token list, so a
+                // file cut short is reported as a parse error.
+                if (Ptr + 7 >= TokenList.Length)
+                {
+                    return ErrorCode.errorUnableParseAsciiFile;
+                }
 
                 // The substring starts at "facet", so the split gives "facet", "normal", then the
                 // three components at indexes 2 to 4.
                 SubToken = TokenList[Ptr].Substring(TokenList[Ptr].IndexOf("facet")).Split(' ');
                 try
                 {
-                    Ni = float.Parse(SubToken[2]);
-                    Nj = float.Parse(SubToken[3]);
-                    Nk = float.Parse(SubToken[4]);
+                    Ni = float.Parse(SubToken[2], CultureInfo.InvariantCulture);
+                    Nj = float.Parse(SubToken[3], CultureInfo.InvariantCulture);
+                    Nk = float.Parse(SubToken[4], CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -248,9 +255,9 @@ namespace StlVolumeCalc
                 SubToken = TokenList[Ptr].Substring(TokenList[Ptr].IndexOf("vertex")).Split(' ');
                 try
                 {
-                    Ax = float.Parse(SubToken[1]);
-                    Ay = float.Parse(SubToken[2]);
-                    Az = float.Parse(SubToken[3]);
+                    Ax = float.Parse(SubToken[1], CultureInfo.InvariantCulture);
+                    Ay = float.Parse(SubToken[2], CultureInfo.InvariantCulture);
+                    Az = float.Parse(SubToken[3], CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -261,9 +268,9 @@ namespace StlVolumeCalc
                 SubToken = TokenList[Ptr].Substring(TokenList[Ptr].IndexOf("vertex")).Split(' ');
                 try
                 {
-                    Bx = float.Parse(SubToken[1]);
-                    By = float.Parse(SubToken[2]);
-                    Bz = float.Parse(SubToken[3]);
+                    Bx = float.Parse(SubToken[1], CultureInfo.InvariantCulture);
+                    By = float.Parse(SubToken[2], CultureInfo.InvariantCulture);
+                    Bz = float.Parse(SubToken[3], CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -274,9 +281,9 @@ namespace StlVolumeCalc
                 SubToken = TokenList[Ptr].Substring(TokenList[Ptr].IndexOf("vertex")).Split(' ');
                 try
                 {
-                    Cx = float.Parse(SubToken[1]);
-                    Cy = float.Parse(SubToken[2]);
-                    Cz = float.Parse(SubToken[3]);
+                    Cx = float.Parse(SubToken[1], CultureInfo.InvariantCulture);
+                    Cy = float.Parse(SubToken[2], CultureInfo.InvariantCulture);
+                    Cz = float.Parse(SubToken[3], CultureInfo.InvariantCulture);
                 }
                 catch
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using Xunit;
@@ -86,12 +87,27 @@ namespace StlVolumeCalc.Tests
             Assert.Equal(Sign * 24, Volume, 4);
         }
 
-        [Fact]
-        public void CalcMeasuresAsciiFile()
+        [Theory]
+        [InlineData("\r\n", "\r\n", "")]
+        [InlineData("\r\n", "\n", "")]
+        // Turkish has a decimal comma and lower-cases "I" to a dotless i.
+        [InlineData("3", "3.0", "tr-TR")]
+        public void CalcMeasuresAsciiFile(string Text, string Replacement, string Culture)
         {
-            float X = 0, Y = 0, Z = 0, V = 0;
-            Assert.Equal(ErrorCode.ok, new StlVolumeCalc().Calc(WriteAscii(Box()), ref X, ref Y, ref Z, ref V));
-            AssertBox(X, Y, Z, V);
+            string Filename = WriteAscii(Box());
+            File.WriteAllText(Filename, File.ReadAllText(Filename).Replace(Text, Replacement).ToUpperInvariant());
+            CultureInfo Current = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(Culture);
+            try
+            {
+                float X = 0, Y = 0, Z = 0, V = 0;
+                Assert.Equal(ErrorCode.ok, new StlVolumeCalc().Calc(Filename, ref X, ref Y, ref Z, ref V));
+                AssertBox(X, Y, Z, V);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = Current;
+            }
         }
 
         [Fact]
@@ -107,7 +123,7 @@ namespace StlVolumeCalc.Tests
         [InlineData("    endloop\r\n", "", ErrorCode.errorMissingEndLoopToken)]
         [InlineData("  endfacet\r\n", "", ErrorCode.errorMissingEndFacetToken)]
         [InlineData("vertex 1 0 0", "vertex 1 x 0", ErrorCode.errorNormalToken)]
-        [InlineData("\r\n", "\n", ErrorCode.errorUnableParseAsciiFile)]
+        [InlineData("\r\n    endloop\r\n  endfacet\r\nendsolid part\r\n", "", ErrorCode.errorUnableParseAsciiFile)]
         public void ReadStlAsciiFileReportsMalformedFile(string Line, string Replacement, ErrorCode Expected)
         {
             string Filename = WriteAscii(new List<Facet> { new Facet(0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0) });
