@@ -252,9 +252,9 @@ namespace StlVolumeCalc
                 }
                 Ptr++;
                 // The substring starts at "vertex", so the coordinates are at indexes 1 to 3.
-                SubToken = TokenList[Ptr].Substring(TokenList[Ptr].IndexOf("vertex")).Split(' ');
                 try
                 {
+                    SubToken = TokenList[Ptr].Substring(TokenList[Ptr].IndexOf("vertex")).Split(' ');
                     Ax = float.Parse(SubToken[1], CultureInfo.InvariantCulture);
                     Ay = float.Parse(SubToken[2], CultureInfo.InvariantCulture);
                     Az = float.Parse(SubToken[3], CultureInfo.InvariantCulture);
@@ -265,9 +265,9 @@ namespace StlVolumeCalc
                 }
                 Ptr++;
 
-                SubToken = TokenList[Ptr].Substring(TokenList[Ptr].IndexOf("vertex")).Split(' ');
                 try
                 {
+                    SubToken = TokenList[Ptr].Substring(TokenList[Ptr].IndexOf("vertex")).Split(' ');
                     Bx = float.Parse(SubToken[1], CultureInfo.InvariantCulture);
                     By = float.Parse(SubToken[2], CultureInfo.InvariantCulture);
                     Bz = float.Parse(SubToken[3], CultureInfo.InvariantCulture);
@@ -278,9 +278,9 @@ namespace StlVolumeCalc
                 }
                 Ptr++;
 
-                SubToken = TokenList[Ptr].Substring(TokenList[Ptr].IndexOf("vertex")).Split(' ');
                 try
                 {
+                    SubToken = TokenList[Ptr].Substring(TokenList[Ptr].IndexOf("vertex")).Split(' ');
                     Cx = float.Parse(SubToken[1], CultureInfo.InvariantCulture);
                     Cy = float.Parse(SubToken[2], CultureInfo.InvariantCulture);
                     Cz = float.Parse(SubToken[3], CultureInfo.InvariantCulture);
@@ -345,13 +345,13 @@ namespace StlVolumeCalc
                 return ErrorCode.errorUnableToOpenBinaryFile;
             }
 
-            // The 80-byte header carries no geometry and is discarded.
-            BR.Read(Burn, 0, 80);
-            // The declared facet count is a 32-bit integer, read little-endian by BinaryReader. A
-            // count of zero or less reads no facets and returns ok.
-            NumberOfFacets = BR.ReadInt32();
             try
             {
+                // The 80-byte header carries no geometry and is discarded.
+                BR.Read(Burn, 0, 80);
+                // The declared facet count is a 32-bit integer, read little-endian by
+                // BinaryReader. A count of zero or less reads no facets and returns ok.
+                NumberOfFacets = BR.ReadInt32();
                 // Each record is 50 bytes: twelve 4-byte floats and a 2-byte attribute word.
                 for (int ii = 0; ii < NumberOfFacets; ii++)
                 {
@@ -524,10 +524,11 @@ namespace StlVolumeCalc
             ErrorCode Err;
 
             // The text form is tried first, and any error from it falls back to the binary reader.
-            // Only the binary error code reaches the caller. The same list is passed to both
-            // readers.
+            // Only the binary error code reaches the caller. Facets from a partly read text form
+            // are cleared before the binary reader runs.
             if ((Err = ReadStlAsciiFile(Filename, ref FacetList)) != ErrorCode.ok)
             {
+                FacetList.Clear();
                 if ((Err = ReadStlBinFile(Filename, ref FacetList)) != ErrorCode.ok)
                 {
                     return Err;
