@@ -499,11 +499,11 @@ namespace StlVolumeCalc
                 float Term5 = f.P2.a * f.P1.b * f.P3.c;
                 float Term6 = f.P1.a * f.P2.b * f.P3.c;
                 // Each facet adds the signed volume of the tetrahedron formed by the origin and
-                // its three vertices. The six terms expand the triple product P1·(P2×P3), and 5/30
-                // is 1/6. For example, (1,0,0), (0,1,0), (0,0,1) gives a product of 1 and adds
+                // its three vertices: the triple product P1·(P2×P3), which the six terms expand,
+                // divided by 6. For example, (1,0,0), (0,1,0), (0,0,1) gives a product of 1 and adds
                 // 1/6. The sign follows vertex order, so a closed mesh wound counter-clockwise
                 // seen from outside sums to a positive volume.
-                Volume = Volume + (5.0F / 30.0F) * (-Term1 + Term2 + Term3 - Term4 - Term5 + Term6);
+                Volume = Volume + (1.0F / 6.0F) * (-Term1 + Term2 + Term3 - Term4 - Term5 + Term6);
             }
             return ErrorCode.ok;
         }
