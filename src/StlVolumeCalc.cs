@@ -178,9 +178,6 @@ namespace StlVolumeCalc
             float Cy = 0;
             float Cz = 0;
 
-
-            Facet TempFacet;
-
             try
             {
                 SR = new StreamReader(Filename);
@@ -301,10 +298,9 @@ namespace StlVolumeCalc
                     return ErrorCode.errorMissingEndFacetToken;
                 }
 
-                TempFacet = new Facet(Ni, Nj, Nk, Ax, Ay, Az, Bx, By, Bz, Cx, Cy, Cz);
                 // Facets are appended to the caller's list, which is never cleared here. Facets
                 // read before an error stay in the list.
-                FacetList.Add(TempFacet);
+                FacetList.Add(new Facet(Ni, Nj, Nk, Ax, Ay, Az, Bx, By, Bz, Cx, Cy, Cz));
 
                 Ptr++;
             } while (!TokenList[Ptr].Contains("endsolid"));
@@ -373,9 +369,7 @@ namespace StlVolumeCalc
                     // The attribute word is read only to move to the next record.
                     BR.ReadInt16();
 
-
-                    Facet T = new Facet(Ni, Nj, Nk, Ax, Ay, Az, Bx, By, Bz, Cx, Cy, Cz);
-                    FacetList.Add(T);
+                    FacetList.Add(new Facet(Ni, Nj, Nk, Ax, Ay, Az, Bx, By, Bz, Cx, Cy, Cz));
                 }
             }
             catch
