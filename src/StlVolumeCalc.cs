@@ -529,8 +529,7 @@ namespace StlVolumeCalc
                 }
             }
 
-            // CalculateAttributes only ever returns ok, so this branch is not taken with the shown
-            // code.
+            // CalculateAttributes only ever returns ok, so this branch is not taken.
             if ((Err = CalculateAttributes(FacetList, ref XLength, ref YLength, ref ZLength, ref Volume)) != ErrorCode.ok)
             {
                 return Err;
